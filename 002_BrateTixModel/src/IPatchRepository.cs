@@ -47,7 +47,7 @@ public interface IPatchRepository
     /// <summary>
     /// Returns the stored document blob for the rule, or null when none is attached.
     /// </summary>
-    (byte[] Data, string? Mime)? GetDocumentBlob(long ruleId);
+    (byte[] Data, string MimeType)? GetDocumentBlob(long ruleId);
 
     // --- tree rename ---
 
@@ -66,14 +66,14 @@ public interface IPatchRepository
 
     /// <summary>
     /// Revives the soft-deleted leaf (<paramref name="brand"/>, <paramref name="feature"/>, <paramref name="variant"/>) if it
-    /// exists, otherwise inserts a blank leaf. Returns (ruleId, wasCreated).
+    /// exists, otherwise inserts a blank leaf. Returns (ruleId, restored).
     /// </summary>
-    (long RuleId, bool Created) InsertOrRestoreRule(string brand, string feature, string variant);
+    (long Id, bool Restored) InsertOrRestoreRule(string brand, string feature, string variant);
 
     /// <summary>
     /// Copies an existing leaf into a new one named <paramref name="newVariant"/> under the same brand/feature.
     /// </summary>
-    (long RuleId, bool RenamedAway) DuplicateRule(string brand, string feature, string sourceVariant, string newVariant);
+    (long Id, bool Restored) DuplicateRule(string brand, string feature, string sourceVariant, string newVariant);
 
     // --- tree trash bin (soft delete / restore) ---
 

@@ -1,6 +1,101 @@
 namespace BrateTix.Model;
 
 /// <summary>
+/// One step of a patch rule, applied in order to the copy of the file being patched.
+/// </summary>
+public abstract record PatchOperation
+{
+	/// <summary>
+	/// Applies the operation to the stream; throws <see cref="PatchException"/> when it cannot.
+	/// </summary>
+	public abstract void Execute(Stream stream);
+
+	/// <summary>
+	/// Writes <paramref name="length"/> bytes at <paramref name="offset"/>, repeating <paramref name="pattern"/>.
+	/// </summary>
+	protected static void WriteRepeated(Stream stream, long offset, long length, byte[] pattern)
+	{
+		var data = new byte[length];
+		for (var i = 0; i < data.Length; i++)
+		{
+			data[i] = pattern[i % pattern.Length];
+		}
+
+		stream.Position = offset;
+		stream.Write(data, 0, data.Length);
+	}
+}
+
+/// <summary>
+/// Writes <see cref="Length"/> bytes at <see cref="Offset"/>, repeating <see cref="Pattern"/>.
+/// </summary>
+public sealed record FillOperation(long Offset, int Length, byte[] Pattern) : PatchOperation
+{
+	/// <inheritdoc />
+	public override void Execute(Stream stream) =>
+		WriteRepeated(stream, this.Offset, this.Length, this.Pattern);
+}
+
+/// <summary>
+/// Fills the inclusive range <see cref="StartOffset"/> to <see cref="EndOffset"/>, repeating <see cref="Pattern"/>.
+/// </summary>
+public sealed record FillRangeOperation(long StartOffset, long EndOffset, byte[] Pattern) : PatchOperation
+{
+	/// <inheritdoc />
+	public override void Execute(Stream stream) =>
+		WriteRepeated(stream, this.StartOffset, this.EndOffset - this.StartOffset + 1, this.Pattern);
+}
+
+/// <summary>
+/// Writes <see cref="Data"/> at <see cref="Offset"/>.
+/// </summary>
+public sealed record WriteOperation(long Offset, byte[] Data) : PatchOperation
+{
+	/// <inheritdoc />
+	public override void Execute(Stream stream)
+	{
+		stream.Position = this.Offset;
+		stream.Write(this.Data, 0, this.Data.Length);
+	}
+}
+
+/// <summary>
+/// Asserts that the bytes at <see cref="Offset"/> equal <see cref="Expected"/>.
+/// </summary>
+public sealed record AssertBytesOperation(long Offset, byte[] Expected) : PatchOperation
+{
+	/// <inheritdoc />
+	public override void Execute(Stream stream)
+	{
+		stream.Position = this.Offset;
+		var found = new byte[this.Expected.Length];
+		var read = stream.Read(found, 0, found.Length);
+
+		if (read != found.Length || !found.AsSpan().SequenceEqual(this.Expected))
+		{
+			throw new PatchException(
+				$"Bytes at 0x{this.Offset:X} differ: expected {Convert.ToHexString(this.Expected)}, found {Convert.ToHexString(found, 0, read)}");
+		}
+	}
+}
+
+/// <summary>
+/// Asserts that the stream's length lies within <see cref="Min"/> and <see cref="Max"/>; a null bound is not checked.
+/// </summary>
+public sealed record AssertFileSizeOperation(long? Min, long? Max) : PatchOperation
+{
+	/// <inheritdoc />
+	public override void Execute(Stream stream)
+	{
+		var size = stream.Length;
+		if (size < this.Min || size > this.Max)
+		{
+			throw new PatchException($"File size {size} is outside {this.Min?.ToString() ?? "-"}..{this.Max?.ToString() ?? "-"}");
+		}
+	}
+}
+
+/// <summary>
 /// Replaces the first occurrence (or all occurrences when <see cref="ReplaceAll"/> is set) of a byte pattern with a new byte pattern within an optional range.
 /// </summary>
 public sealed record ReplaceByValueOperation(

@@ -1,0 +1,2 @@
+-- Operations no longer carry a free-text description.
+ALTER TABLE patch_operations DROP COLUMN description;

@@ -1,0 +1,66 @@
+// Does a caller's part for the library calls that nothing in the program makes; no logic of its own.
+using BrateTix.Model;
+using BrateTix.Model.ImportByExample;
+using BrateTix.Model.Services;
+
+return args switch
+{
+    ["seed", var json, var documents, var db] => Seed(json, documents, db),
+    ["apply", var db, var brand, var feature, var variant, var source, var destination] =>
+        Apply(db, brand, feature, variant, source, destination),
+    ["import", var original, var modified] => Import(original, modified),
+    ["backup", var db] => Backup(db),
+    _ => Usage(),
+};
+
+static int Usage()
+{
+    Console.Error.WriteLine("usage: seed <rules.json> <documentsDir> <db> | apply <db> <brand> <feature> <variant> <source> <destination> | import <original> <modified> | backup <db>");
+    return 2;
+}
+
+static int Seed(string json, string documents, string db)
+{
+    new SeedImporter(json, documents, db).Run(Console.WriteLine);
+    return 0;
+}
+
+static int Apply(string db, string brand, string feature, string variant, string source, string destination)
+{
+    using var repository = new PatchRepository(db);
+    var rule = repository.GetRule(brand, feature, variant);
+    if (rule is null)
+    {
+        Console.Error.WriteLine($"No rule {brand} / {feature} / {variant}.");
+        return 1;
+    }
+
+    try
+    {
+        new PatchExecutor().Execute(rule, source, destination,
+            (current, total, operation) => Console.WriteLine($"{current}/{total} {operation.GetType().Name}"));
+    }
+    catch (PatchException e)
+    {
+        Console.Error.WriteLine(e.Message);
+        return 1;
+    }
+
+    foreach (var read in rule.Operations.OfType<ReadBytesOperation>())
+        Console.WriteLine($"read 0x{read.Offset:X}: {Convert.ToHexString(read.Result)}");
+    return 0;
+}
+
+static int Import(string original, string modified)
+{
+    using var originalStream = File.OpenRead(original);
+    using var modifiedStream = File.OpenRead(modified);
+    Console.WriteLine(PatchOperationJson.Serialize(Importer.Import(originalStream, modifiedStream)));
+    return 0;
+}
+
+static int Backup(string db)
+{
+    Console.WriteLine(BackupService.CreateAutoBackup(db));
+    return 0;
+}
