@@ -1,7 +1,14 @@
 // Does a caller's part for the library calls that nothing in the program makes; no logic of its own.
+using System.Text.Json;
+using BrateTix.Ai.Confirmation;
+using BrateTix.Ai.Security;
+using BrateTix.Ai.Tools;
 using BrateTix.Model;
 using BrateTix.Model.ImportByExample;
 using BrateTix.Model.Services;
+
+if (args is ["tool", var toolDb, var sessionDir, var toolName, var argumentsJson, .. var flags])
+    return await Tool(toolDb, sessionDir, toolName, argumentsJson, flags);
 
 return args switch
 {
@@ -15,7 +22,7 @@ return args switch
 
 static int Usage()
 {
-    Console.Error.WriteLine("usage: seed <rules.json> <documentsDir> <db> | apply <db> <brand> <feature> <variant> <source> <destination> | import <original> <modified> | backup <db>");
+    Console.Error.WriteLine("usage: seed <rules.json> <documentsDir> <db> | apply <db> <brand> <feature> <variant> <source> <destination> | import <original> <modified> | backup <db> | tool <db> <sessionDir> <toolName> <argumentsJson> [--admin] [--yes]");
     return 2;
 }
 
@@ -63,4 +70,39 @@ static int Backup(string db)
 {
     Console.WriteLine(BackupService.CreateAutoBackup(db));
     return 0;
+}
+
+static async Task<int> Tool(string db, string sessionDir, string toolName, string argumentsJson, string[] flags)
+{
+    sessionDir = Path.GetFullPath(sessionDir);
+    var registry = new ToolRegistry();
+    var policy = new ToolPermissionPolicy();
+    Func<IPatchRepository> repositoryFactory = () => new PatchRepository(db, readOnly: false);
+    var venv = Environment.GetEnvironmentVariable("BRATETIX_VENV") ?? Path.Combine(sessionDir, "venv");
+    registry.AddFileReadTools(new PathSandbox([sessionDir]), policy)
+        .AddRuleEditorTools(repositoryFactory, policy)
+        .AddSqlTools(repositoryFactory, () => db, policy)
+        .AddPythonTools(venv, sessionDir, policy)
+        .AddDocumentBlobTools(repositoryFactory, () => db, sessionDir, policy);
+
+    var role = flags.Contains("--admin") ? UserRole.Admin : UserRole.User;
+    if (!policy.IsAllowed(toolName, role))
+    {
+        Console.Error.WriteLine($"{toolName} is not allowed for role {role}.");
+        return 1;
+    }
+
+    using var document = JsonDocument.Parse(argumentsJson);
+    registry.TryGet(toolName, out var tool);
+    if (policy.RequiresConfirmation(toolName)
+        && (tool as IConditionalConfirmation)?.RequiresConfirmation(document.RootElement) != false
+        && !flags.Contains("--yes"))
+    {
+        Console.Error.WriteLine($"Needs confirmation (--yes) to run {toolName} {argumentsJson}");
+        return 1;
+    }
+
+    var result = await registry.InvokeAsync(toolName, document.RootElement, CancellationToken.None);
+    Console.WriteLine((result.IsError ? "error: " : "ok: ") + result.Content);
+    return result.IsError ? 1 : 0;
 }

@@ -119,9 +119,7 @@ public sealed class PathSandbox
     {
         if (!TryValidate(path, out var fullPath, out var error))
         {
-            // The exception wraps the error message as the attempted path, so its text repeats the
-            // wording around that message.
-            throw new PathOutsideSandboxException(error ?? path);
+            throw new PathOutsideSandboxException(path);
         }
 
         return fullPath!;

@@ -10,7 +10,7 @@ public sealed class ToolParameter
     /// <param name="type">JSON type used for the JSON Schema.</param>
     /// <param name="description">Human-readable description for the model.</param>
     /// <param name="required">Whether the parameter is required.</param>
-    public ToolParameter(string name, ToolParameterType type, string description, bool required)
+    public ToolParameter(string name, ToolParameterType type, string description, bool required = false)
     {
         // Values are stored as given, with no null or empty checks.
         Name = name;

@@ -17,9 +17,9 @@ public sealed class GetRuleTool : AgentToolBase
 
     public override IReadOnlyList<ToolParameter> Parameters { get; } = new[]
     {
-        new ToolParameter("brand",   ToolParameterType.String, "Vehicle brand name.",  IsRequired: true),
-        new ToolParameter("feature", ToolParameterType.String, "Feature name.",       IsRequired: true),
-        new ToolParameter("variant", ToolParameterType.String, "Variant name.",       IsRequired: true),
+        new ToolParameter("brand",   ToolParameterType.String, "Vehicle brand name.",  required: true),
+        new ToolParameter("feature", ToolParameterType.String, "Feature name.",       required: true),
+        new ToolParameter("variant", ToolParameterType.String, "Variant name.",       required: true),
     };
 
     public GetRuleTool(Func<IPatchRepository> repositoryFactory)

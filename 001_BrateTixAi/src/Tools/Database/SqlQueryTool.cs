@@ -16,7 +16,7 @@ public sealed class SqlQueryTool : AgentToolBase
 
     public override IReadOnlyList<ToolParameter> Parameters { get; } = new[]
     {
-        new ToolParameter("query", ToolParameterType.String, "Single SQL statement to execute.", IsRequired: true),
+        new ToolParameter("query", ToolParameterType.String, "Single SQL statement to execute.", required: true),
         new ToolParameter("rowLimit", ToolParameterType.Integer, "Maximum rows to return (1..500, default 200)."),
     };
 

@@ -35,7 +35,7 @@ public sealed class FsReadFileTool : AgentToolBase
 
     public override IReadOnlyList<ToolParameter> Parameters => new[]
     {
-        new ToolParameter("path",      ToolParameterType.String,  "File path inside the sandbox.",                            IsRequired: true),
+        new ToolParameter("path",      ToolParameterType.String,  "File path inside the sandbox.",                            required: true),
         new ToolParameter("encoding",  ToolParameterType.String,  "'utf8' (default) or 'hex'."),
         new ToolParameter("offset",    ToolParameterType.Integer, "Byte offset to start reading from (default 0)."),
         new ToolParameter("maxBytes",  ToolParameterType.Integer, "Maximum number of bytes to read (default 65536, max 1048576)."),

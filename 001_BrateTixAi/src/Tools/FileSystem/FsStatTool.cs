@@ -28,7 +28,7 @@ public sealed class FsStatTool : AgentToolBase
 
     public override IReadOnlyList<ToolParameter> Parameters => new[]
     {
-        new ToolParameter("path", ToolParameterType.String, "Absolute or relative path inside the sandbox.", IsRequired: true),
+        new ToolParameter("path", ToolParameterType.String, "Absolute or relative path inside the sandbox.", required: true),
     };
 
     protected override Task<ToolResult> ExecuteCoreAsync(JsonElement arguments, CancellationToken cancellationToken)

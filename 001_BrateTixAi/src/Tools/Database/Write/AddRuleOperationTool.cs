@@ -26,9 +26,9 @@ public sealed class AddRuleOperationTool : WriteToolBase
     {
         var list = new List<ToolParameter>
         {
-            new("brand",   ToolParameterType.String,  "Brand name.",   IsRequired: true),
-            new("feature", ToolParameterType.String,  "Feature name.", IsRequired: true),
-            new("variant", ToolParameterType.String,  "Variant name.", IsRequired: true),
+            new("brand",   ToolParameterType.String,  "Brand name.",   required: true),
+            new("feature", ToolParameterType.String,  "Feature name.", required: true),
+            new("variant", ToolParameterType.String,  "Variant name.", required: true),
             new("index",   ToolParameterType.Integer, "Optional 0-based insertion index. Append if omitted."),
         };
         list.AddRange(OperationArgsBuilder.ParameterSchema);

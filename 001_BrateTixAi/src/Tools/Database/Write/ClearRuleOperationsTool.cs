@@ -20,9 +20,9 @@ public sealed class ClearRuleOperationsTool : WriteToolBase
 
     public override IReadOnlyList<ToolParameter> Parameters => WithDryRun(new[]
     {
-        new ToolParameter("brand",   ToolParameterType.String, "Brand name.",   IsRequired: true),
-        new ToolParameter("feature", ToolParameterType.String, "Feature name.", IsRequired: true),
-        new ToolParameter("variant", ToolParameterType.String, "Variant name.", IsRequired: true),
+        new ToolParameter("brand",   ToolParameterType.String, "Brand name.",   required: true),
+        new ToolParameter("feature", ToolParameterType.String, "Feature name.", required: true),
+        new ToolParameter("variant", ToolParameterType.String, "Variant name.", required: true),
     });
 
     protected override ToolResult Execute(IPatchRepository repo, JsonElement arguments, bool dryRun)

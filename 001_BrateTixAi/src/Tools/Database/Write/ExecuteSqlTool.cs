@@ -21,7 +21,7 @@ public sealed class ExecuteSqlTool : WriteToolBase
     {
         new ToolParameter("statement", ToolParameterType.String,
             "Single SQL statement to execute. SELECT/WITH/EXPLAIN/PRAGMA are rejected — use query_sql instead.",
-            IsRequired: true),
+            required: true),
     });
 
     public ExecuteSqlTool(Func<IPatchRepository> repositoryFactory, Func<string?> databasePathProvider)
@@ -48,9 +48,9 @@ public sealed class ExecuteSqlTool : WriteToolBase
 
         if (dryRun)
         {
-            // A dry run still executes the statement, with applyChanges false, so that the
+            // A dry run still executes the statement, with commit false, so that the
             // affected-row count can be reported.
-            var affected = repo.ExecuteSqlNonQuery(statement, applyChanges: false);
+            var affected = repo.ExecuteSqlNonQuery(statement, commit: false);
             return JsonDryRun(new
             {
                 statement,
@@ -73,7 +73,7 @@ public sealed class ExecuteSqlTool : WriteToolBase
 
         // The statement runs only after the backup step, so any backup taken reflects the state
         // before the change.
-        var rows = repo.ExecuteSqlNonQuery(statement, applyChanges: true);
+        var rows = repo.ExecuteSqlNonQuery(statement, commit: true);
         return JsonOk(new
         {
             statement,

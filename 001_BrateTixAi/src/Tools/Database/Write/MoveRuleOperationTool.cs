@@ -21,11 +21,11 @@ public sealed class MoveRuleOperationTool : WriteToolBase
 
     public override IReadOnlyList<ToolParameter> Parameters => WithDryRun(new[]
     {
-        new ToolParameter("brand",    ToolParameterType.String,  "Brand name.",    IsRequired: true),
-        new ToolParameter("feature",  ToolParameterType.String,  "Feature name.",  IsRequired: true),
-        new ToolParameter("variant",  ToolParameterType.String,  "Variant name.",  IsRequired: true),
-        new ToolParameter("fromIndex", ToolParameterType.Integer, "Source 0-based index.", IsRequired: true),
-        new ToolParameter("toIndex",   ToolParameterType.Integer, "Destination 0-based index (after removal of source).", IsRequired: true),
+        new ToolParameter("brand",    ToolParameterType.String,  "Brand name.",    required: true),
+        new ToolParameter("feature",  ToolParameterType.String,  "Feature name.",  required: true),
+        new ToolParameter("variant",  ToolParameterType.String,  "Variant name.",  required: true),
+        new ToolParameter("fromIndex", ToolParameterType.Integer, "Source 0-based index.", required: true),
+        new ToolParameter("toIndex",   ToolParameterType.Integer, "Destination 0-based index (after removal of source).", required: true),
     });
 
     protected override ToolResult Execute(IPatchRepository repo, JsonElement arguments, bool dryRun)

@@ -71,39 +71,39 @@ internal static class OperationArgsBuilder
         return type switch
         {
             "fill" => new FillOperation(
-                offset: RequireInt64(args, "offset"),
-                length: checked((int)RequireInt64(args, "length")),
-                pattern: RequireHex(args, "pattern")),
+                Offset: RequireInt64(args, "offset"),
+                Length: checked((int)RequireInt64(args, "length")),
+                Pattern: RequireHex(args, "pattern")),
             "fill_range" => new FillRangeOperation(
-                startOffset: RequireInt64(args, "startOffset"),
-                endOffset: RequireInt64(args, "endOffset"),
-                pattern: RequireHex(args, "pattern")),
+                StartOffset: RequireInt64(args, "startOffset"),
+                EndOffset: RequireInt64(args, "endOffset"),
+                Pattern: RequireHex(args, "pattern")),
             "write" => new WriteOperation(
-                offset: RequireInt64(args, "offset"),
-                data: RequireHex(args, "data")),
+                Offset: RequireInt64(args, "offset"),
+                Data: RequireHex(args, "data")),
             "assert_bytes" => new AssertBytesOperation(
-                offset: RequireInt64(args, "offset"),
-                expected: RequireHex(args, "expected")),
+                Offset: RequireInt64(args, "offset"),
+                Expected: RequireHex(args, "expected")),
             "assert_file_size" => new AssertFileSizeOperation(
-                min: OptionalInt64(args, "min"),
-                max: OptionalInt64(args, "max")),
+                Min: OptionalInt64(args, "min"),
+                Max: OptionalInt64(args, "max")),
             "replace_by_value" => new ReplaceByValueOperation(
-                oldBytes: RequireHex(args, "oldBytes"),
-                newBytes: RequireHex(args, "newBytes"),
-                replaceAll: OptionalBool(args, "replaceAll") ?? false,
-                rangeStart: OptionalInt64(args, "rangeStart"),
-                rangeEnd: OptionalInt64(args, "rangeEnd")),
+                OldBytes: RequireHex(args, "oldBytes"),
+                NewBytes: RequireHex(args, "newBytes"),
+                ReplaceAll: OptionalBool(args, "replaceAll") ?? false,
+                RangeStart: OptionalInt64(args, "rangeStart"),
+                RangeEnd: OptionalInt64(args, "rangeEnd")),
             "copy_block" => new CopyBlockOperation(
-                sourceStart: RequireInt64(args, "sourceStart"),
-                sourceEnd: RequireInt64(args, "sourceEnd"),
-                targetOffset: RequireInt64(args, "targetOffset")),
+                SourceStart: RequireInt64(args, "sourceStart"),
+                SourceEnd: RequireInt64(args, "sourceEnd"),
+                TargetOffset: RequireInt64(args, "targetOffset")),
             "read_bytes" => new ReadBytesOperation(
-                offset: RequireInt64(args, "offset"),
-                length: checked((int)RequireInt64(args, "length"))),
+                Offset: RequireInt64(args, "offset"),
+                Length: checked((int)RequireInt64(args, "length"))),
             "assert_ascii_phrase" => new AssertAsciiPhraseOperation(
-                phrase: GetString(args, "phrase")
+                Phrase: GetString(args, "phrase")
                         ?? throw new ArgumentException("Missing 'phrase'."),
-                shouldExist: OptionalBool(args, "shouldExist") ?? true),
+                ShouldExist: OptionalBool(args, "shouldExist") ?? true),
             _ => throw new ArgumentException($"Unknown operation type: '{type}'."),
         };
     }
