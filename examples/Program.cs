@@ -6,6 +6,8 @@ using BrateTix.Ai.Tools;
 using BrateTix.Model;
 using BrateTix.Model.ImportByExample;
 using BrateTix.Model.Services;
+using BrateTix.Shared.Services.Localization;
+using BrateTix.Shared.ViewModels;
 
 if (args is ["tool", var toolDb, var sessionDir, var toolName, var argumentsJson, .. var flags])
     return await Tool(toolDb, sessionDir, toolName, argumentsJson, flags);
@@ -17,12 +19,13 @@ return args switch
         Apply(db, brand, feature, variant, source, destination),
     ["import", var original, var modified] => Import(original, modified),
     ["backup", var db] => Backup(db),
+    ["edit", var db, var brand, var feature, var variant, var typeKey] => Edit(db, brand, feature, variant, typeKey),
     _ => Usage(),
 };
 
 static int Usage()
 {
-    Console.Error.WriteLine("usage: seed <rules.json> <documentsDir> <db> | apply <db> <brand> <feature> <variant> <source> <destination> | import <original> <modified> | backup <db> | tool <db> <sessionDir> <toolName> <argumentsJson> [--admin] [--yes]");
+    Console.Error.WriteLine("usage: seed <rules.json> <documentsDir> <db> | apply <db> <brand> <feature> <variant> <source> <destination> | import <original> <modified> | backup <db> | edit <db> <brand> <feature> <variant> <typeKey> | tool <db> <sessionDir> <toolName> <argumentsJson> [--admin] [--yes]");
     return 2;
 }
 
@@ -105,4 +108,39 @@ static async Task<int> Tool(string db, string sessionDir, string toolName, strin
     var result = await registry.InvokeAsync(toolName, document.RootElement, CancellationToken.None);
     Console.WriteLine((result.IsError ? "error: " : "ok: ") + result.Content);
     return result.IsError ? 1 : 0;
+}
+
+static int Edit(string db, string brand, string feature, string variant, string typeKey)
+{
+    using var repository = new PatchRepository(db, readOnly: false);
+    var editor = new RuleEditorViewModel(repository, new DescriptionGeneratorService(new PluralizeService()))
+    {
+        VersioningEnabled = true,
+    };
+    var main = new MainViewModel(editor) { CurrentUserEmail = Environment.UserName };
+
+    var rule = repository.GetRule(brand, feature, variant);
+    if (rule is null)
+    {
+        Console.Error.WriteLine($"No rule {brand} / {feature} / {variant}.");
+        return 1;
+    }
+
+    editor.LoadRule(rule);
+    try
+    {
+        editor.AddOperation(typeKey);
+    }
+    catch (ArgumentException e)
+    {
+        Console.Error.WriteLine(e.Message);
+        return 1;
+    }
+
+    foreach (var operation in editor.Operations)
+        Console.WriteLine($"{operation.TypeLabel}: {operation.Description}");
+
+    var version = main.CommitCurrentRuleVersion();
+    Console.WriteLine(version is null ? "No new version." : $"v{version.Version} by {version.Author}: {version.Comment}");
+    return 0;
 }

@@ -1,5 +1,8 @@
 using BrateTix.Model;
 
+// The language of the Shared part is process-wide, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BrateTix.Tests;
 
 /// <summary>

@@ -36,11 +36,9 @@ public sealed partial class AssertAsciiPhraseOperationViewModel : OperationViewM
         }
         else
         {
-            // Encoding.ASCII replaces any non-ASCII character with '?', so this range check alone
-            // passes such text.
-            var ascii = Encoding.ASCII.GetBytes(phrase);
-            // Only bytes 32 to 126 pass, which rejects control characters such as tab and newline.
-            if (!ascii.All(static b => b >= 32 && b < 127))
+            // Only characters 32 to 126 pass, which rejects control characters such as tab and
+            // newline and every non-ASCII character.
+            if (!phrase.All(static c => c >= 32 && c < 127))
             {
                 errors.Add("Phrase must contain only printable ASCII characters.");
             }
