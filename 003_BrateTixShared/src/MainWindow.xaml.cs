@@ -104,8 +104,8 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Can run more than once. The amber brush is only ever set here, never cleared, so a later
-    /// session with a distant expiry keeps the earlier colour.
+    /// Can run more than once; each call sets or clears the amber brush from that session's
+    /// expiry.
     /// </summary>
     private void ApplyAuthSessionToStatusBar(AuthSession session)
     {
@@ -129,6 +129,10 @@ public sealed partial class MainWindow : Window
         {
             StatusBarLicense.Foreground = new SolidColorBrush(
                 Windows.UI.Color.FromArgb(255, 255, 180, 0));
+        }
+        else
+        {
+            StatusBarLicense.ClearValue(TextBlock.ForegroundProperty);
         }
 
         ViewModel.CurrentUserEmail = session.Email;
