@@ -79,7 +79,7 @@ public class DatabaseTests
             using var repository = new PatchRepository(path);
             var rule = repository.GetRule("b", "f", "v")!;
             Assert.Equal("image/jpeg", rule.Document!.MimeType);
-            Assert.Equal(new WriteOperation(4, [0xAB]).Offset, Assert.IsType<WriteOperation>(Assert.Single(rule.Operations)).Offset);
+            Assert.Equal(4, Assert.IsType<WriteOperation>(Assert.Single(rule.Operations)).Offset);
             var version = repository.GetLatestVersion(rule.Id)!;
             Assert.Equal(1, version.Version);
             Assert.Equal("Initial version.", version.Comment);
