@@ -23,7 +23,7 @@ public sealed class ToolTests : IDisposable
         _session = Directory.CreateDirectory(_files.PathOf("session")).FullName;
         var venv = Path.Combine(_files.Folder, "venv");
         Directory.CreateDirectory(Path.Combine(venv, "Scripts"));
-        File.CreateSymbolicLink(Path.Combine(venv, "Scripts", "python.exe"), RealPython());
+        File.CreateSymbolicLink(Path.Combine(venv, "Scripts", "python.exe"), Python);
 
         Func<IPatchRepository> factory = () => new PatchRepository(_files.DatabasePath, readOnly: false);
         _registry.AddFileReadTools(new PathSandbox([_session]), _policy)
@@ -38,6 +38,9 @@ public sealed class ToolTests : IDisposable
     }
 
     public void Dispose() => _files.Dispose();
+
+    /// <summary>The interpreter behind python3 (not a version manager's shim), looked up once.</summary>
+    private static readonly string Python = RealPython();
 
     private static string RealPython()
     {
