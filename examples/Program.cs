@@ -65,7 +65,15 @@ static int Import(string original, string modified)
 {
     using var originalStream = File.OpenRead(original);
     using var modifiedStream = File.OpenRead(modified);
-    Console.WriteLine(PatchOperationJson.Serialize(Importer.Import(originalStream, modifiedStream)));
+    try
+    {
+        Console.WriteLine(PatchOperationJson.Serialize(Importer.Import(originalStream, modifiedStream)));
+    }
+    catch (PatchException e)
+    {
+        Console.Error.WriteLine(e.Message);
+        return 1;
+    }
     return 0;
 }
 

@@ -48,7 +48,9 @@ public sealed class RuleVersionStore
         if (extraChanges is { Count: > 0 })
         {
             // The extra entries go in front, so a restore entry leads the generated comment ahead
-            // of the field diffs.
+            // of the field diffs. An extra entry takes the place of a diff entry with its key, so a
+            // rename the differ also finds is named once.
+            changes.RemoveAll(change => extraChanges.Any(extra => extra.Key == change.Key));
             changes.InsertRange(0, extraChanges);
         }
 

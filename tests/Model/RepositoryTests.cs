@@ -53,7 +53,7 @@ public class RepositoryTests
         var latest = repository.GetLatestVersion(id)!;
         Assert.Equal(4, latest.Version);
         Assert.Equal("ana", latest.Author);
-        Assert.StartsWith("Renamed variant: \"v\" → \"V\".", latest.Comment);
+        Assert.Equal("Renamed variant: \"v\" → \"V\".", latest.Comment);
     }
 
     [Fact]

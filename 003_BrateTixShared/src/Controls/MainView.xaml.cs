@@ -119,6 +119,14 @@ public sealed partial class MainView : UserControl
             new DocumentTabRequestedEventArgs(editor.Document, $"{rule.Brand} / {rule.Feature} / {rule.Variant}"));
     }
 
+    // The list passes a new selection to the editor but not the loss of one: the list deselects an
+    // item that is moved or removed, while the editor keeps or passes on its selection.
+    private void OperationList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (OperationList.SelectedItem is OperationViewModel operation)
+            ViewModel.RuleEditor.SelectedOperation = operation;
+    }
+
     private void Add_Click(object sender, RoutedEventArgs e)
     {
         if (TypePicker.SelectedItem is ComboBoxItem { Tag: string typeKey })
@@ -142,7 +150,10 @@ public sealed partial class MainView : UserControl
             return;
         var target = editor.Operations.IndexOf(operation) + step;
         if (target >= 0 && target < editor.Operations.Count)
+        {
             editor.MoveOperation(operation, target);
+            OperationList.SelectedItem = operation;
+        }
     }
 
     private void Clear_Click(object sender, RoutedEventArgs e) => ViewModel.RuleEditor.ClearOperations();
