@@ -59,11 +59,8 @@ public sealed partial class MainView : UserControl
         }
     }
 
-    public void ApplyRestoredFilter(string filter)
-    {
-        ViewModel.Filter = filter;
-        RefreshTree();
-    }
+    /// <summary>The tree follows the filter through the view model's change handler.</summary>
+    public void ApplyRestoredFilter(string filter) => ViewModel.Filter = filter;
 
     private void RefreshTree()
     {
