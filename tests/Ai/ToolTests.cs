@@ -88,6 +88,9 @@ public sealed class ToolTests : IDisposable
         var (refused, error) = await Call("fs_read_file", new { path = Path.Combine(_session, "..", "rules.db") });
         Assert.True(refused);
         Assert.Contains("outside", error.GetProperty("error").GetString());
+        var sibling = Directory.CreateDirectory(_files.PathOf("SESSION")).FullName;
+        File.WriteAllText(Path.Combine(sibling, "a.txt"), "x");
+        Assert.True((await Call("fs_read_file", new { path = Path.Combine(sibling, "a.txt") })).IsError);
         var exception = Assert.Throws<PathOutsideSandboxException>(() => new PathSandbox([_session]).Validate("/etc/passwd"));
         Assert.Equal("/etc/passwd", exception.AttemptedPath);
     }
@@ -103,6 +106,9 @@ public sealed class ToolTests : IDisposable
         Assert.Equal("v", rows.GetProperty("rows")[0][1].GetString());
         Assert.True((await Call("query_sql", new { query = "DELETE FROM patch_rules" })).IsError);
         Assert.True((await Call("query_sql", new { query = "SELECT 1; DROP TABLE patch_rules" })).IsError);
+        Assert.True((await Call("query_sql", new { query = "WITH x AS (SELECT 1)\nDELETE FROM patch_operations" })).IsError);
+        Assert.Equal(2, Operations().Count);
+        Assert.True((await Call("query_sql", new { query = "PRAGMA user_version = 7" })).IsError);
     }
 
     [Fact]
@@ -180,6 +186,12 @@ public sealed class ToolTests : IDisposable
         Assert.False(isError);
         Assert.Equal("session", result.GetProperty("stdout").GetString()!.Trim());
         Assert.Equal(3, result.GetProperty("exitCode").GetInt32());
+
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        using var late = JsonDocument.Parse(JsonSerializer.Serialize(new { code = "import time\ntime.sleep(3)\nopen('late.txt', 'w').write('x')" }));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _registry.InvokeAsync("python_execute", late.RootElement, cancel.Token));
+        await Task.Delay(TimeSpan.FromSeconds(3.5));
+        Assert.False(File.Exists(Path.Combine(_session, "late.txt")));
     }
 
     [Fact]
@@ -198,6 +210,8 @@ public sealed class ToolTests : IDisposable
             Assert.Equal("image/png", repository.GetDocumentBlob(_ruleId)!.Value.MimeType);
 
         Assert.True((await Call("import_file_to_document", new { ruleId = _ruleId, filePath = "../rules.db", dryRun = false })).IsError);
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(_files.PathOf("SESSION")).FullName, "new.png"), [7]);
+        Assert.True((await Call("import_file_to_document", new { ruleId = _ruleId, filePath = "../SESSION/new.png", dryRun = false })).IsError);
         Assert.True((await Call("export_document_to_file", new { ruleId = _ruleId + 50 })).IsError);
     }
 

@@ -15,6 +15,10 @@ public sealed class PathSandbox
 {
     private readonly List<string> _allowedRoots;
 
+    /// <summary>Paths differ by letter case only where the file system does (Linux).</summary>
+    internal static readonly StringComparison PathComparison =
+        OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+
     /// <summary>Initialises the sandbox with the given allowed roots.</summary>
     /// <param name="allowedRoots">Absolute directory paths under which access is permitted.</param>
     public PathSandbox(IEnumerable<string>? allowedRoots = null)
@@ -44,11 +48,11 @@ public sealed class PathSandbox
         }
 
         // Roots are stored without trailing separators so the prefix checks can append exactly
-        // one; duplicates are skipped ignoring case.
+        // one; duplicates are skipped, ignoring case where the file system does.
         var full = Path.GetFullPath(rootDirectory).TrimEnd(
             Path.DirectorySeparatorChar,
             Path.AltDirectorySeparatorChar);
-        if (!_allowedRoots.Contains(full, StringComparer.OrdinalIgnoreCase))
+        if (!_allowedRoots.Contains(full, StringComparer.FromComparison(PathComparison)))
         {
             _allowedRoots.Add(full);
         }
@@ -96,9 +100,9 @@ public sealed class PathSandbox
         {
             // Matches the root itself or anything beneath it; appending a separator stops
             // "C:\data2" matching root "C:\data".
-            if (normalised.Equals(root, StringComparison.OrdinalIgnoreCase) ||
-                normalised.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
-                normalised.StartsWith(root + Path.AltDirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (normalised.Equals(root, PathComparison) ||
+                normalised.StartsWith(root + Path.DirectorySeparatorChar, PathComparison) ||
+                normalised.StartsWith(root + Path.AltDirectorySeparatorChar, PathComparison))
             {
                 // The returned path keeps any trailing separator that was trimmed only for
                 // comparison.

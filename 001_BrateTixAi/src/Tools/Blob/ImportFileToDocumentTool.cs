@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using BrateTix.Ai.Security;
 using BrateTix.Ai.Tools.Database.Write;
 using BrateTix.Model;
 using BrateTix.Model.Services;
@@ -103,7 +104,7 @@ public sealed class ImportFileToDocumentTool : WriteToolBase
         // named "session"; the folder itself never matches.
         var sessionPrefix = sessionFull.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
                             + Path.DirectorySeparatorChar;
-        if (!filePath.StartsWith(sessionPrefix, StringComparison.OrdinalIgnoreCase))
+        if (!filePath.StartsWith(sessionPrefix, PathSandbox.PathComparison))
         {
             return JsonError(
                 $"File path must be inside the session working directory '{sessionFull}'.");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using BrateTix.Model;
@@ -81,7 +82,8 @@ public sealed class SqlQueryTool : AgentToolBase
                 if (trimmed.Length == prefix.Length
                     || char.IsWhiteSpace(trimmed[prefix.Length])
                     || trimmed[prefix.Length] == '(')
-                    return true;
+                    // A PRAGMA that assigns a value changes the database, so it is not read-only.
+                    return prefix != "PRAGMA" || !trimmed.Contains('=');
             }
         }
         return false;
@@ -94,8 +96,8 @@ public sealed class SqlQueryTool : AgentToolBase
         var checks = new[] { " INSERT ", " UPDATE ", " DELETE ", " DROP ", " ALTER ", " CREATE ",
                              " REPLACE ", " ATTACH ", " DETACH ", " VACUUM ", " REINDEX ", " TRUNCATE " };
         // The query is padded with spaces so that a keyword at the very start or end still matches
-        // the space-bounded patterns.
-        var upper = " " + sql.ToUpperInvariant() + " ";
+        // the space-bounded patterns; any other white space and semicolons count as spaces too.
+        var upper = " " + Regex.Replace(sql.ToUpperInvariant(), @"[\s;]", " ") + " ";
         foreach (var c in checks)
         {
             if (upper.Contains(c)) return true;

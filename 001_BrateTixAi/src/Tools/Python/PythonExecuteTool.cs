@@ -215,14 +215,14 @@ public sealed class PythonExecuteTool : AgentToolBase
             {
                 await process.WaitForExitAsync(cts.Token).ConfigureAwait(false);
             }
-            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+            catch (OperationCanceledException)
             {
-                // Timeout — kill the process.
-                timedOut = true;
+                // Timeout or the caller's cancellation — kill the process.
+                timedOut = !cancellationToken.IsCancellationRequested;
                 try
                 {
                     // The whole process tree is killed so child processes started by the script do
-                    // not outlive the timeout.
+                    // not outlive the timeout or the cancelled call.
                     process.Kill(entireProcessTree: true);
                 }
                 catch

@@ -40,7 +40,7 @@ public sealed class CreateRuleTool : WriteToolBase
         {
             return JsonOk(new
             {
-                wouldChange = dryRun,
+                wouldChange = false,
                 brand,
                 feature,
                 variant,

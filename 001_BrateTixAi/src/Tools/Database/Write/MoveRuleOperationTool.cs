@@ -51,7 +51,7 @@ public sealed class MoveRuleOperationTool : WriteToolBase
         {
             return JsonOk(new
             {
-                wouldChange = dryRun,
+                wouldChange = false,
                 brand, feature, variant,
                 fromIndex, toIndex,
                 reason = "noop",
