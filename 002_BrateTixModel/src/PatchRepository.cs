@@ -194,17 +194,19 @@ public sealed class PatchRepository : IPatchRepository, IDisposable
     /// brand / feature / variant already exists — restores that row
     /// (clearing <c>is_deleted</c>) rather than creating a duplicate row.
     /// Returns the row id and whether an existing row was restored
-    /// (<c>true</c>) or a new row created (<c>false</c>).
+    /// (<c>true</c>) or a new row created (<c>false</c>). Throws
+    /// <see cref="InvalidOperationException"/> when an active row has that key.
     /// </summary>
     public (long Id, bool Restored) InsertOrRestoreRule(string brand, string feature, string variant)
     {
         // No is_deleted filter, so active and deleted rows are both found. LIMIT 1 means only the
-        // first matching row is considered. If that row is active, control falls through to
-        // InsertRule and a new row is inserted.
+        // first matching row is considered, an active one before any deleted one. If that row is
+        // active, the leaf already exists and no second row is inserted.
         using var select = _connection.CreateCommand();
         select.CommandText = """
             SELECT id, is_deleted FROM patch_rules
             WHERE brand = @brand AND feature = @feature AND variant = @variant
+            ORDER BY is_deleted
             LIMIT 1
             """;
         select.Parameters.AddWithValue("@brand", brand);
@@ -222,6 +224,9 @@ public sealed class PatchRepository : IPatchRepository, IDisposable
                 existingDeleted = !reader.IsDBNull(1) && reader.GetInt32(1) != 0;
             }
         }
+
+        if (existingId is long active && !existingDeleted)
+            throw new InvalidOperationException($"Rule {brand}/{feature}/{variant} already exists (id {active}).");
 
         if (existingId is long eid && existingDeleted)
         {

@@ -77,6 +77,9 @@ public class RepositoryTests
         repository.SoftDeleteVariant("b", "f", "other");
         Assert.Equal((newId, true), repository.InsertOrRestoreRule("b", "f", "other"));
         Assert.Throws<KeyNotFoundException>(() => repository.DuplicateRule("b", "f", "missing", "x"));
+        Assert.Throws<InvalidOperationException>(() => repository.InsertOrRestoreRule("b", "f", "other"));
+        Assert.Throws<InvalidOperationException>(() => repository.DuplicateRule("b", "f", "other", "v"));
+        Assert.Empty(repository.QuerySql("SELECT variant FROM patch_rules GROUP BY variant HAVING COUNT(*) > 1", 5).Rows);
     }
 
     [Fact]
