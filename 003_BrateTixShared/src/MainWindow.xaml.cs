@@ -336,6 +336,8 @@ public sealed partial class MainWindow : Window
         if (content is not null)
             root.Children.Add(content);
         newWindow.Content = root;
+        // Closing the new window disposes the content, as closing the tab would have.
+        newWindow.Closed += (_, _) => (content as IDisposable)?.Dispose();
 
         newWindow.Activate();
     }
@@ -352,6 +354,15 @@ public sealed partial class MainWindow : Window
         RightDockDropZone.IsHitTestVisible = true;
         args.Data.RequestedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.Move;
         args.Data.Properties.Title = LocalizationService.GetString("MainWindow_TabDrag_Move");
+    }
+
+    /// <summary>
+    /// A drag that is cancelled, or that only reorders within a strip, ends here with no drop
+    /// handler of ours; the drop zones are hidden again either way.
+    /// </summary>
+    private void Tabs_TabDragCompleted(TabView sender, TabViewTabDragCompletedEventArgs args)
+    {
+        ResetDragStateFor(args.Tab);
     }
 
     private void Tabs_TabStripDragOver(object sender, DragEventArgs e)
@@ -720,10 +731,13 @@ public sealed partial class MainWindow : Window
 
         if (state.IsMaximized)
         {
-            // X == −1 means no position was saved. Otherwise the window is moved first, so it
-            // maximizes on the monitor it was last on.
+            // X == −1 means no position was saved. Otherwise the window takes its saved normal
+            // bounds first, so it maximizes on the monitor it was last on and restores to them.
             if (state.X != -1)
-                AppWindow.Move(new PointInt32(state.X, state.Y));
+            {
+                _normalBounds = new RectInt32(state.X, state.Y, state.Width, state.Height);
+                AppWindow.MoveAndResize(_normalBounds);
+            }
             ((OverlappedPresenter)AppWindow.Presenter).Maximize();
         }
         else

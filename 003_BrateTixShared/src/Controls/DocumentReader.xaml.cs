@@ -169,7 +169,21 @@ public sealed partial class DocumentReader : UserControl
         var file = items.OfType<StorageFile>()
             .FirstOrDefault(f => SupportedExtensions.Contains(Path.GetExtension(f.Name).ToLowerInvariant()));
         if (file is null) return;
-        var data = await ReadAllBytesAsync(file);
+        byte[] data;
+        try
+        {
+            data = await ReadAllBytesAsync(file);
+        }
+        catch (Exception ex)
+        {
+            // A file that can't be read (locked, removed) is logged and the drop ignored.
+            Services.GuiOperationLog.Write("document_drop_failed", new Dictionary<string, object?>
+            {
+                ["file"] = file.Name,
+                ["error"] = ex.GetType().Name + ": " + ex.Message
+            });
+            return;
+        }
         var mime = GuessMime(file.Name);
         FileDropped?.Invoke(this, new DocumentDroppedEventArgs(data, mime));
     }
