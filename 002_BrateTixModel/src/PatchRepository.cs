@@ -199,14 +199,16 @@ public sealed class PatchRepository : IPatchRepository, IDisposable
     /// </summary>
     public (long Id, bool Restored) InsertOrRestoreRule(string brand, string feature, string variant)
     {
-        // No is_deleted filter, so active and deleted rows are both found. LIMIT 1 means only the
-        // first matching row is considered, an active one before any deleted one. If that row is
-        // active, the leaf already exists and no second row is inserted.
+        // A key that an active leaf already has is refused, so no second active row is inserted.
+        if (GetRule(brand, feature, variant) is { } active)
+            throw new InvalidOperationException($"Rule {brand}/{feature}/{variant} already exists (id {active.Id}).");
+
+        // No is_deleted filter, but active rows were refused above, so the row found is a deleted
+        // one. LIMIT 1 means only the first matching row is considered.
         using var select = _connection.CreateCommand();
         select.CommandText = """
             SELECT id, is_deleted FROM patch_rules
             WHERE brand = @brand AND feature = @feature AND variant = @variant
-            ORDER BY is_deleted
             LIMIT 1
             """;
         select.Parameters.AddWithValue("@brand", brand);
@@ -224,9 +226,6 @@ public sealed class PatchRepository : IPatchRepository, IDisposable
                 existingDeleted = !reader.IsDBNull(1) && reader.GetInt32(1) != 0;
             }
         }
-
-        if (existingId is long active && !existingDeleted)
-            throw new InvalidOperationException($"Rule {brand}/{feature}/{variant} already exists (id {active}).");
 
         if (existingId is long eid && existingDeleted)
         {

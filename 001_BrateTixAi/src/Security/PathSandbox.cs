@@ -15,7 +15,7 @@ public sealed class PathSandbox
 {
     private readonly List<string> _allowedRoots;
 
-    /// <summary>Paths differ by letter case only where the file system does (Linux).</summary>
+    /// <summary>Letter case tells paths apart except on Windows and macOS, whose file systems ignore it.</summary>
     internal static readonly StringComparison PathComparison =
         OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
