@@ -1,5 +1,3 @@
-using BrateTix.Model;
-
 namespace BrateTix.Model;
 
 /// <summary>

@@ -4,8 +4,7 @@ namespace BrateTix.Model;
 
 /// <summary>
 /// Bounded result of an arbitrary read-only SQL query. Returned by
-/// <see cref="ICoreDatabase.ExecuteRawQuery"/> for the debug-mode SQL
-/// console on the Database Info page.
+/// <see cref="IPatchRepository.QuerySql"/> for the query_sql tool.
 /// </summary>
 /// <param name="Columns">
 /// Column names in projection order. Empty when the SQL produced no

@@ -1,9 +1,9 @@
 namespace BrateTix.Model;
 
 /// <summary>
-/// One row of <see cref="SqliteCoreDatabase.GetChangesToEntries"/>.
+/// One row of <see cref="RuleVersionDiffer.Diff"/>.
 /// Pairs a localization key with the format args the caller would
-/// pass to <see cref="ILocalization.Get(string, object[])"/> when
+/// pass to <see cref="PatchRepository.CommentEntryFormatter"/> when
 /// rendering the description sentence.
 /// </summary>
 public sealed record RuleChangeEntry(string Key, params object?[] Args);

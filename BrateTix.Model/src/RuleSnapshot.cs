@@ -4,34 +4,29 @@ namespace BrateTix.Model;
 
 /// <summary>
 /// Pure-data snapshot of a BC2 rule's editable state, as it lives in
-/// BrateTix.db. Returned by
-/// <see cref="ICoreDatabase.GetRuleSnapshot(string, string, string)"/>
-/// and consumed by <see cref="ICoreDatabase.ReplaceRule"/>, so the
-/// editor can deep-clone a rule out of the live cache, mutate the
-/// copy, and persist it atomically without exposing the internal
-/// ulong seqIndex handles that Core uses for dependency tracking.
+/// BrateTix.db. Built by <see cref="RuleVersionStore"/> from the live
+/// rule or from a stored version and compared by
+/// <see cref="RuleVersionDiffer.Diff"/>.
 /// </summary>
-/// <param name="Brand">Rule brand code.</param>
-/// <param name="Feature">Rule feature ordinal as a string (Core's DB type).</param>
-/// <param name="Variant">Rule variant code.</param>
+/// <param name="Brand">Rule brand name.</param>
+/// <param name="Feature">Rule feature name.</param>
+/// <param name="Variant">Rule variant name.</param>
 /// <param name="OperationJson">
-/// One JSON object per operation, in execution order. Uses Core's
-/// canonical 1.0.34 property casing (<c>offsetHex</c>, <c>size</c>,
-/// <c>replacementHex</c>, <c>specificOffset</c>, <c>singleBytes</c>,
-/// <c>modPath</c>, <c>applyMatchingLabel</c>) so callers can plug it
-/// straight into INSERT_OPERATION's <c>$json</c> parameter, which
-/// uses <c>json_extract($json, '$.offsetHex')</c> directly.
+/// One JSON object per operation, in execution order, as
+/// <see cref="PatchOperationJson"/> writes it (<c>type</c>,
+/// <c>offset</c>, <c>data_hex</c> …), so a live rule and a stored
+/// version compare entry by entry.
 /// </param>
 /// <param name="DocumentSha256">
-/// Lowercase hex SHA-256 of the supporting document, or null when
-/// none is attached (or the rule was saved with Keep-existing).
+/// Uppercase hex SHA-256 of the supporting document, or null when
+/// none is attached.
 /// </param>
 /// <param name="DocumentMime">
 /// MIME type of the supporting document, or null when none attached.
 /// </param>
 /// <param name="DocumentSizeBytes">
-/// Compressed-bytes footprint of the supporting document, or null
-/// when none attached.
+/// Size in bytes of the supporting document, or null when none is
+/// attached or the snapshot comes from a stored version.
 /// </param>
 public sealed record RuleSnapshot(
     string Brand,

@@ -35,7 +35,7 @@ public static class RuleVersionDiffer
             return changes;
         }
 
-        // ── Meta metadata ─────────────────────────────────────────────
+        // ── Metadata ──────────────────────────────────────────────────
         if (!string.Equals(previous.Brand, current.Brand, StringComparison.Ordinal))
             changes.Add(new RuleChangeEntry("RuleVersion_RenamedBrand", new object[] { previous.Brand, current.Brand }));
         if (!string.Equals(previous.Feature, current.Feature, StringComparison.Ordinal))
@@ -138,14 +138,14 @@ public static class RuleVersionDiffer
 
     private static string ExtractType(string operationJson)
     {
-        // Cheap parse for {"type":"ReplaceString",...} — avoids full deserialization
+        // Cheap parse for {"type":"write",...} — avoids full deserialization
         // when only the type tag matters for the diff message.
         var idx = operationJson.IndexOf("\"type\":\"", StringComparison.Ordinal);
         if (idx < 0) return "?";
         var start = idx + "\"type\":\"".Length;
         var end = operationJson.IndexOf('"', start);
-        // For {"type":"ReplaceString"} the slice is taken from the character after the opening
-        // quote up to the next quote, giving ReplaceString.
+        // For {"type":"write"} the slice is taken from the character after the opening
+        // quote up to the next quote, giving write.
         return end < 0 ? "?" : operationJson[start..end];
     }
 

@@ -40,7 +40,7 @@ public sealed class RuleVersionStore
             return null;
         }
 
-        var (snapshot, operationsJson) = current!.Value;
+        var (snapshot, operationsJson) = current.Value;
         var latest = GetLatestVersion(ruleId);
 
         // When there is no history, the differ receives null as the previous snapshot.
@@ -109,11 +109,7 @@ public sealed class RuleVersionStore
             using var docCmd = _connection.CreateCommand();
             docCmd.CommandText = "SELECT bytes FROM patch_rule_documents WHERE sha256 = @sha";
             docCmd.Parameters.AddWithValue("@sha", shaHex);
-            var bytes = docCmd.ExecuteScalar() as byte[];
-            if (bytes is not null)
-            {
-                documentBytes = bytes;
-            }
+            documentBytes = docCmd.ExecuteScalar() as byte[];
         }
 
         // The document blob is read before the transaction opens. The rule update, the operation

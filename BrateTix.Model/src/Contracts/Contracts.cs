@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using System.Text.Json;
-
 namespace BrateTix.Model.Contracts
 {
     public sealed record InsertOrRestoreResult(long Id, bool Restored);
