@@ -74,7 +74,7 @@ public static class ToolRegistryExtensions
         return registry;
     }
 
-    /// <summary>Registers <c>sql_query</c> and <c>execute_sql</c>. Powerful — gate behind a restricted role.</summary>
+    /// <summary>Registers <c>query_sql</c> and <c>execute_sql</c>. Powerful — gate behind a restricted role.</summary>
     public static ToolRegistry AddSqlTools(
         this ToolRegistry registry,
         Func<IPatchRepository> repositoryFactory,
@@ -113,10 +113,10 @@ public static class ToolRegistryExtensions
         if (registry is null) throw new ArgumentNullException(nameof(registry));
 
         // The directories are checked by the tool's constructor, which throws on empty values.
-        var t = new PythonExecuteTool(venvDirectory, sessionWorkDirectory, fontsDirectory);
-        registry.Register(t);
+        var pythonExecute = new PythonExecuteTool(venvDirectory, sessionWorkDirectory, fontsDirectory);
+        registry.Register(pythonExecute);
         // Role is fixed to Admin and cannot be lowered by the caller.
-        policy?.Allow(t.Name, UserRole.Admin, false);
+        policy?.Allow(pythonExecute.Name, UserRole.Admin, false);
 
         return registry;
     }

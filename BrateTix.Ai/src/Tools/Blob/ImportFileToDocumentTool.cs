@@ -86,7 +86,7 @@ public sealed class ImportFileToDocumentTool : WriteToolBase
         IPatchRepository repo, JsonElement arguments, bool dryRun)
     {
         var ruleId = GetInt64(arguments, "ruleId", required: true);
-        var filePath = GetString(arguments, "filePath", required: true)!;
+        var filePath = GetString(arguments, "filePath", required: true);
 
         // Relative paths are resolved against the session directory, not the process working
         // directory.

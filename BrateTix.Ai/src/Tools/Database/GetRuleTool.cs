@@ -34,9 +34,9 @@ public sealed class GetRuleTool : AgentToolBase
 
     protected override Task<ToolResult> ExecuteCoreAsync(JsonElement arguments, CancellationToken cancellationToken)
     {
-        var brand   = GetString(arguments, "brand",   required: true)!;
-        var feature = GetString(arguments, "feature", required: true)!;
-        var variant = GetString(arguments, "variant", required: true)!;
+        var brand   = GetString(arguments, "brand",   required: true);
+        var feature = GetString(arguments, "feature", required: true);
+        var variant = GetString(arguments, "variant", required: true);
 
         // A new repository is taken from the factory on every call rather than held by the tool.
         var rule = _repositoryFactory().GetRule(brand, feature, variant);

@@ -36,7 +36,7 @@ public sealed class SqlQueryTool : AgentToolBase
 
     protected override Task<ToolResult> ExecuteCoreAsync(JsonElement arguments, CancellationToken cancellationToken)
     {
-        var query = GetString(arguments, "query", required: true)!;
+        var query = GetString(arguments, "query", required: true);
         var rowLimit = GetInt32(arguments, "rowLimit", required: false, defaultValue: 200);
         // Out-of-range row limits are clamped into 1..500 rather than rejected.
         if (rowLimit < 1) rowLimit = 1;

@@ -43,7 +43,7 @@ public sealed class FsReadFileTool : AgentToolBase
 
     protected override async Task<ToolResult> ExecuteCoreAsync(JsonElement arguments, CancellationToken cancellationToken)
     {
-        var path     = GetString(arguments, "path",     required: true)!;
+        var path     = GetString(arguments, "path",     required: true);
         var encoding = (GetOptionalString(arguments, "encoding") ?? "utf8").ToLowerInvariant();
         var offset   = GetInt64(arguments, "offset", required: false, defaultValue: 0);
         var maxBytes = GetInt32(arguments, "maxBytes", required: false, defaultValue: DefaultMaxBytes);

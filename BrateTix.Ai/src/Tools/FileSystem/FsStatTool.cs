@@ -33,7 +33,7 @@ public sealed class FsStatTool : AgentToolBase
 
     protected override Task<ToolResult> ExecuteCoreAsync(JsonElement arguments, CancellationToken cancellationToken)
     {
-        var path = GetString(arguments, "path", required: true)!;
+        var path = GetString(arguments, "path", required: true);
 
         if (!_sandbox.TryValidate(path, out var fullPath, out var error))
             return Task.FromResult(JsonError(error ?? "Path rejected by sandbox."));

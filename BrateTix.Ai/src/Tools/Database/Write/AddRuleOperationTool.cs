@@ -41,9 +41,9 @@ public sealed class AddRuleOperationTool : WriteToolBase
 
     protected override ToolResult Execute(IPatchRepository repo, JsonElement arguments, bool dryRun)
     {
-        var brand   = GetString(arguments, "brand",   required: true)!;
-        var feature = GetString(arguments, "feature", required: true)!;
-        var variant = GetString(arguments, "variant", required: true)!;
+        var brand   = GetString(arguments, "brand",   required: true);
+        var feature = GetString(arguments, "feature", required: true);
+        var variant = GetString(arguments, "variant", required: true);
         var rule    = RuleEditorHelpers.LoadActiveRule(repo, brand, feature, variant);
 
         // The rule's list is edited through a copy, so the loaded rule stays untouched while the

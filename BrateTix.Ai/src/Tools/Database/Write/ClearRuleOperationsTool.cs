@@ -27,9 +27,9 @@ public sealed class ClearRuleOperationsTool : WriteToolBase
 
     protected override ToolResult Execute(IPatchRepository repo, JsonElement arguments, bool dryRun)
     {
-        var brand   = GetString(arguments, "brand",   required: true)!;
-        var feature = GetString(arguments, "feature", required: true)!;
-        var variant = GetString(arguments, "variant", required: true)!;
+        var brand   = GetString(arguments, "brand",   required: true);
+        var feature = GetString(arguments, "feature", required: true);
+        var variant = GetString(arguments, "variant", required: true);
         var rule    = RuleEditorHelpers.LoadActiveRule(repo, brand, feature, variant);
 
         var removedCount = rule.Operations.Count;

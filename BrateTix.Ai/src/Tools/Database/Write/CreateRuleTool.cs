@@ -29,9 +29,9 @@ public sealed class CreateRuleTool : WriteToolBase
 
     protected override ToolResult Execute(IPatchRepository repo, JsonElement arguments, bool dryRun)
     {
-        var brand   = GetString(arguments, "brand",   required: true)!;
-        var feature = GetString(arguments, "feature", required: true)!;
-        var variant = GetString(arguments, "variant", required: true)!;
+        var brand   = GetString(arguments, "brand",   required: true);
+        var feature = GetString(arguments, "feature", required: true);
+        var variant = GetString(arguments, "variant", required: true);
 
         // The lookup runs before the dryRun branch, so an existing active rule yields the noop
         // answer whether or not this is a preview.

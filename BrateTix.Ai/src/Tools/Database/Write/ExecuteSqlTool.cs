@@ -39,7 +39,7 @@ public sealed class ExecuteSqlTool : WriteToolBase
 
     protected override ToolResult Execute(IPatchRepository repo, JsonElement arguments, bool dryRun)
     {
-        var statement = GetString(arguments, "statement", required: true)!;
+        var statement = GetString(arguments, "statement", required: true);
 
         if (LooksLikeReadOnly(statement))
         {

@@ -30,9 +30,9 @@ public sealed class MoveRuleOperationTool : WriteToolBase
 
     protected override ToolResult Execute(IPatchRepository repo, JsonElement arguments, bool dryRun)
     {
-        var brand     = GetString(arguments, "brand",    required: true)!;
-        var feature   = GetString(arguments, "feature",  required: true)!;
-        var variant   = GetString(arguments, "variant",  required: true)!;
+        var brand     = GetString(arguments, "brand",    required: true);
+        var feature   = GetString(arguments, "feature",  required: true);
+        var variant   = GetString(arguments, "variant",  required: true);
         var fromIndex = GetInt32(arguments, "fromIndex", required: true);
         var toIndex   = GetInt32(arguments, "toIndex",   required: true);
         var rule      = RuleEditorHelpers.LoadActiveRule(repo, brand, feature, variant);

@@ -40,9 +40,9 @@ public sealed class RemoveRuleOperationTool : WriteToolBase
     {
         // The three names select the rule; the index is checked against the loaded operation count
         // below.
-        var brand = GetString(arguments, "brand", required: true)!;
-        var feature = GetString(arguments, "feature", required: true)!;
-        var variant = GetString(arguments, "variant", required: true)!;
+        var brand = GetString(arguments, "brand", required: true);
+        var feature = GetString(arguments, "feature", required: true);
+        var variant = GetString(arguments, "variant", required: true);
         var index = GetInt32(arguments, "index", required: true);
 
         var rule = RuleEditorHelpers.LoadActiveRule(repo, brand, feature, variant);

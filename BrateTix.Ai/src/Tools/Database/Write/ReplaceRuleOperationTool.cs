@@ -51,9 +51,9 @@ public sealed class ReplaceRuleOperationTool : WriteToolBase
     /// <inheritdoc />
     protected override ToolResult Execute(IPatchRepository repo, JsonElement arguments, bool dryRun)
     {
-        var brand = GetString(arguments, "brand", required: true)!;
-        var feature = GetString(arguments, "feature", required: true)!;
-        var variant = GetString(arguments, "variant", required: true)!;
+        var brand = GetString(arguments, "brand", required: true);
+        var feature = GetString(arguments, "feature", required: true);
+        var variant = GetString(arguments, "variant", required: true);
         var index = GetInt32(arguments, "index", required: true);
 
         var rule = RuleEditorHelpers.LoadActiveRule(repo, brand, feature, variant);

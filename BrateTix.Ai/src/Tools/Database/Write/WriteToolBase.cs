@@ -68,16 +68,16 @@ public abstract class WriteToolBase : AgentToolBase, IConditionalConfirmation
     /// </summary>
     protected static ToolResult JsonDryRun(object payload)
     {
-        var obj = JsonSerializer.Serialize(payload, DryRunSerializerOptions);
+        var json = JsonSerializer.Serialize(payload, DryRunSerializerOptions);
         // Splices nextAction into the top-level object by replacing its closing brace; a payload
         // that does not serialise to an object is returned unchanged.
-        if (obj.Length > 1 && obj[obj.Length - 1] == '}')
+        if (json.Length > 1 && json[json.Length - 1] == '}')
         {
-            obj = obj[..^1]
+            json = json[..^1]
                   + ",\"nextAction\":\"Preview only. To apply the change, call this tool again with dryRun:false and the same arguments.\"}";
         }
 
-        return ToolResult.Success(obj);
+        return ToolResult.Success(json);
     }
 
     /// <summary>Dry-run parameter descriptor reused by every mutation tool.</summary>
