@@ -135,10 +135,10 @@ public sealed class SeedImporter(string jsonPath, string documentsPath, string d
         cmd.CommandText = """
             INSERT INTO patch_operations
                 (rule_id, seq, type, offset, length, data_hex, old_hex, new_hex,
-                 replace_all, range_start, range_end)
+                 replace_all, range_start, range_end, source_start, source_end)
             VALUES
                 (@rule_id, @seq, @type, @offset, @length, @data_hex, @old_hex, @new_hex,
-                 @replace_all, @range_start, @range_end)
+                 @replace_all, @range_start, @range_end, @range_start, @range_end)
             """;
         cmd.Parameters.AddWithValue("@rule_id",     ruleId);
         cmd.Parameters.AddWithValue("@seq",         seq);

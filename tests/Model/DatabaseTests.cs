@@ -102,7 +102,8 @@ public class DatabaseTests
             {"rules":[
               {"brand":{"name":"B"},"feature":{"name":"F"},"variant":{"name":"new"},
                "_meta":{"documentRef":"manual","documentMimeType":"application/pdf"},
-               "operations":[{"type":"write","offset":1,"dataHex":"0A"},{"type":"fill","offset":2,"length":3,"patternHex":"FF"}]},
+               "operations":[{"type":"write","offset":1,"dataHex":"0A"},{"type":"fill","offset":2,"length":3,"patternHex":"FF"},
+                             {"type":"fill_range","rangeStart":4,"rangeEnd":6,"patternHex":"EE"}]},
               {"brand":{"name":"B"},"feature":{"name":"F"},"variant":{"name":"old"}}
             ]}
             """);
@@ -116,9 +117,12 @@ public class DatabaseTests
         using var check = files.OpenRepository();
         var rule = check.GetRule("B", "F", "new")!;
         Assert.Equal("application/pdf", rule.Document!.MimeType);
-        Assert.Equal(new PatchOperation[] { new WriteOperation(1, [0x0A]), new FillOperation(2, 3, [0xFF]) }.Select(o => o.GetType()),
+        Assert.Equal(new PatchOperation[] { new WriteOperation(1, [0x0A]), new FillOperation(2, 3, [0xFF]), new FillRangeOperation(4, 6, [0xEE]) }.Select(o => o.GetType()),
             rule.Operations.Select(o => o.GetType()));
+        var fillRange = (FillRangeOperation)rule.Operations[2];
+        Assert.Equal((4L, 6L), (fillRange.StartOffset, fillRange.EndOffset));
         Assert.Empty(check.GetRule("B", "F", "old")!.Operations);
+        DatabaseInitializer.EnsureCreated(files.DatabasePath);
     }
 
     [Fact]
